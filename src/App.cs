@@ -76,7 +76,8 @@ namespace MelteZa
         private bool chartLoading;
         private DateTime chartClosedAt = DateTime.MinValue;
         /// <summary>
-        /// Time of the last successful history load; OnTick reloads the chart 60 seconds after it.
+        /// Time the open chart's last history load ended, failed or not; OnTick reloads the chart
+        /// 60 seconds after it, so a failed load is retried a minute later as its message says.
         /// </summary>
         private DateTime chartLoadedAt = DateTime.MinValue;
         /// <summary>
@@ -724,6 +725,7 @@ namespace MelteZa
                         ? "Нет связи с сервером, повторю через минуту" : ex.Message;
                     c.Invalidate();
                 }
+                if (c == chart) chartLoadedAt = DateTime.Now;
             }
             finally
             {
@@ -776,8 +778,7 @@ namespace MelteZa
                 if (sig != screensSig) { screensSig = sig; BuildOverlays(); }
             }
             if (tick % 15 == 0) UpdateView();   // обновить «N мин назад»
-            // An open chart reloads 60 seconds after its last successful load, unless a load is
-            // running.
+            // An open chart reloads 60 seconds after its last load, unless a load is running.
             if (chart != null && !chartLoading
                 && (DateTime.Now - chartLoadedAt).TotalSeconds >= 60)
                 LoadHistory();
