@@ -29,7 +29,7 @@ namespace MelteZa.Tests
         private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "melteza-" + Guid.NewGuid().ToString("N"));
         public readonly int Port;
-        /// <summary>Title and text of every balloon the tray showed.</summary>
+        /// <summary>"title | text" of every balloon the tray showed.</summary>
         public readonly List<string> Balloons = new List<string>();
         public App App;
         private Process service;
@@ -57,7 +57,7 @@ namespace MelteZa.Tests
             Get<NotifyIcon>("tray").BalloonTipShown += delegate
             {
                 Form b = Application.OpenForms.Cast<Form>().Last(f => f.GetType().Name == "BalloonWindow");
-                Balloons.Add(b.GetType().GetProperty("Title", Private).GetValue(b) + ": " + b.Text);
+                Balloons.Add(b.GetType().GetProperty("Title").GetValue(b) + " | " + b.Text);
             };
             Pump(300);
             return App;
