@@ -40,7 +40,12 @@ namespace MelteZa.Tests
 
         private void SignedInAndStarted(double value)
         {
-            Steady(value);
+            SignedInAndStarted((360, value), (60, value));
+        }
+
+        private void SignedInAndStarted(params (int, double)[] readings)
+        {
+            h.Data(Paid, readings);
             h.StartService();
             h.SignedIn();
             h.Start();
@@ -78,11 +83,8 @@ namespace MelteZa.Tests
         [Fact]
         public void ReadingShowsWithAgeAndStatusAndFollowsEditedData()
         {
-            h.Data(Paid, (1020, 5.6), (720, 5.64));
-            h.StartService();
-            h.SignedIn();
-            h.Start();
-            Assert.True(Harness.Wait(() => h.Badge.Label.Text == "5,6 → · 12м"));
+            SignedInAndStarted((1020, 5.6), (720, 5.64));
+            Assert.Equal("5,6 → · 12м", h.Badge.Label.Text);
             Assert.Equal(ColorTranslator.FromHtml("#1E293B"), h.Badge.BackColor);
             Assert.Equal(ColorTranslator.FromHtml("#4ADE80"), h.Badge.Label.ForeColor);
             Assert.Equal("Сахар 5,6 ммоль/л, стабильно, 12 мин назад", h.Tip);
@@ -201,11 +203,8 @@ namespace MelteZa.Tests
         [Fact]
         public void OlderRepliesAreDroppedAndSilenceGreysTheBadge()
         {
-            h.Data(Paid, (600, 5.6), (60, 5.6));
-            h.StartService();
-            h.SignedIn();
-            h.Start();
-            Assert.True(Harness.Wait(() => h.Badge.Label.Text == "5,6 →"));
+            SignedInAndStarted((600, 5.6), (60, 5.6));
+            Assert.Equal("5,6 →", h.Badge.Label.Text);
             h.Data(Paid, (600, 5.6));
             Refresh();
             Assert.Equal("5,6 →", h.Badge.Label.Text);
