@@ -2,8 +2,8 @@
  * Stand-in for Windows' user32.dll, so that MelteZa runs under Mono on Linux. It exports only the
  * entry points that src/Native.cs imports. There is no Windows window manager here: no window is
  * ever in the foreground, window rectangles and class names cannot be read, and the calls that
- * would move, drag or free something succeed and do nothing. Build it into libuser32.so beside
- * MelteZa.exe (see README.md).
+ * would move, drag or free something succeed and do nothing. Build it into libuser32.so where
+ * Mono looks for "user32.dll": beside MelteZa.exe or on LD_LIBRARY_PATH (see README.md).
  */
 #include <stdint.h>
 
