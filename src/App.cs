@@ -52,11 +52,11 @@ namespace MelteZa
         private readonly Font font = new Font("Segoe UI Semibold", 10.5f);
         private readonly ToolTip tooltip = new ToolTip();
         private readonly NotifyIcon tray = new NotifyIcon();
-        private readonly System.Windows.Forms.ContextMenuStrip menu = new System.Windows.Forms.ContextMenuStrip();
-        private readonly System.Windows.Forms.ToolStripMenuItem autoItem = new System.Windows.Forms.ToolStripMenuItem("Запускать вместе с Windows");
-        private readonly System.Windows.Forms.ToolStripMenuItem lockItem = new System.Windows.Forms.ToolStripMenuItem("Закрепить плашки");
-        private readonly System.Windows.Forms.ToolStripMenuItem accountItem = new System.Windows.Forms.ToolStripMenuItem("Войти…");
-        private readonly System.Windows.Forms.ToolStripMenuItem notifyItem = new System.Windows.Forms.ToolStripMenuItem("Уведомления на ПК");
+        private readonly ContextMenuStrip menu = new ContextMenuStrip();
+        private readonly ToolStripMenuItem autoItem = new ToolStripMenuItem("Запускать вместе с Windows");
+        private readonly ToolStripMenuItem lockItem = new ToolStripMenuItem("Закрепить плашки");
+        private readonly ToolStripMenuItem accountItem = new ToolStripMenuItem("Войти…");
+        private readonly ToolStripMenuItem notifyItem = new ToolStripMenuItem("Уведомления на ПК");
         /// <summary>
         /// Last send time per alert key ("low", "fall", "rise"), read and written only by Due.
         /// </summary>
@@ -83,7 +83,7 @@ namespace MelteZa
         /// <summary>
         /// Fires on the UI thread every second; OnTick derives slower jobs from the tick counter.
         /// </summary>
-        private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 1000 };
+        private readonly Timer timer = new Timer { Interval = 1000 };
 
         private static Color Hex(string h)
         {
@@ -519,7 +519,7 @@ namespace MelteZa
         {
             // Takes the first number with an optional one-digit comma decimal, so "5,6 · 12м"
             // gives "5,6"; text without digits gives a dash.
-            Match m = System.Text.RegularExpressions.Regex.Match(text, @"\d+(,\d)?");
+            Match m = Regex.Match(text, @"\d+(,\d)?");
             string num = m.Success ? m.Value : "—";
             using (Bitmap bmp = new Bitmap(32, 32))
             {
@@ -568,7 +568,7 @@ namespace MelteZa
 
         private void Fit(Overlay o)
         {
-            Size sz = System.Windows.Forms.TextRenderer.MeasureText(o.Label.Text, font);
+            Size sz = TextRenderer.MeasureText(o.Label.Text, font);
             // Adds 14 by 6 pixels of padding around the measured text.
             o.ClientSize = new Size(sz.Width + 14, sz.Height + 6);
             Point p;
