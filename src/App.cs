@@ -157,7 +157,7 @@ namespace MelteZa
             });
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Обновить сейчас", null, delegate { Fetch(); });
-            menu.Items.Add("Открыть личный кабинет", null, delegate { OpenHA(); });
+            menu.Items.Add("Открыть личный кабинет", null, delegate { OpenAccountPage(); });
             menu.Items.Add("Показать график", null, delegate
             {
                 // The chart from the menu anchors to the primary screen's badge, or the first
@@ -213,7 +213,7 @@ namespace MelteZa
             };
             tray.ContextMenuStrip = menu;
             tray.Visible = true;
-            tray.DoubleClick += delegate { OpenHA(); };
+            tray.DoubleClick += delegate { OpenAccountPage(); };
             tray.BalloonTipClicked += delegate
             {
                 // Opens the chart only when none is open, because ToggleChart would otherwise
@@ -784,7 +784,7 @@ namespace MelteZa
                 LoadHistory();
         }
 
-        private void OpenHA()
+        private void OpenAccountPage()
         {
             // Opens the service address with the default handler; failures are ignored.
             try { Process.Start(cfg.Url); }
